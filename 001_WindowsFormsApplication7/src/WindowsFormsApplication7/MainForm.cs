@@ -26,7 +26,7 @@ namespace NucleusDatabaseDiagnosticsUtility
 				case DatabaseState.Attached:
 					result = "Database is attached within SQL Server 2005";
 					break;
-				case DatabaseState.NotAttached:
+				case DatabaseState.Detached:
 					result = "Database is not attached within SQL Server 2005.\nThis can lead to SQLCMD1 errors within control system installers.";
 					break;
 				case DatabaseState.Suspect:
@@ -38,7 +38,7 @@ namespace NucleusDatabaseDiagnosticsUtility
 				case DatabaseState.Offline:
 					result = @"Database is attached, but not online.";
 					break;
-				case DatabaseState.ConnectionDenied:
+				case DatabaseState.NoConnection:
 					result = "SQL Server 2005 (NUCLEUS) service may not be running.\nUnable to connect to service";
 					break;
 				default:
@@ -93,8 +93,8 @@ namespace NucleusDatabaseDiagnosticsUtility
 		{
 			this.EnableDatabaseManagementControls(false);
 			//use background worker to get database/log states
-			this.SetDatabaseStatusLabel(DatabaseState.RetrieveData, labelNucleusDatabaseStatus);
-			this.SetDatabaseStatusLabel(DatabaseState.RetrieveData, labelNucleusLogStatus);
+			this.SetDatabaseStatusLabel(DatabaseState.RetrievingStatus, labelNucleusDatabaseStatus);
+			this.SetDatabaseStatusLabel(DatabaseState.RetrievingStatus, labelNucleusLogStatus);
 			worker.RunWorkerAsync();
 		}
 		private void worker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
@@ -151,7 +151,7 @@ namespace NucleusDatabaseDiagnosticsUtility
 				button.Text = detachString;
 				button.Enabled = true;
 			}
-			else if (state == DatabaseState.NotAttached)
+			else if (state == DatabaseState.Detached)
 			{
 				button.Text = attachString;
 				button.Enabled = true;
@@ -175,7 +175,7 @@ namespace NucleusDatabaseDiagnosticsUtility
 				label.Text = "Attached";
 				label.ForeColor = System.Drawing.Color.Green;
 			}
-			else if (state == DatabaseState.NotAttached)
+			else if (state == DatabaseState.Detached)
 			{
 				label.Text = "Not Attached";
 				label.ForeColor = System.Drawing.Color.Red;
@@ -200,12 +200,12 @@ namespace NucleusDatabaseDiagnosticsUtility
 				label.Text = "Unknown";
 				label.ForeColor = System.Drawing.Color.Red;
 			}
-			else if (state == DatabaseState.RetrieveData)
+			else if (state == DatabaseState.RetrievingStatus)
 			{
 				label.Text = "Retrieving status...";
 				label.ForeColor = System.Drawing.Color.Black;
 			}
-			else if (state == DatabaseState.ConnectionDenied)
+			else if (state == DatabaseState.NoConnection)
 			{
 				label.Text = "Connection Failed";
 				label.ForeColor = System.Drawing.Color.Red;
@@ -283,7 +283,7 @@ namespace NucleusDatabaseDiagnosticsUtility
 			{
 				int numberOfModems = 0;
 				int modemsRemoved = 0;
-				NucleusDatabaseDiagnostics.RemoveAllModems(ref numberOfModems, ref modemsRemoved);
+				NucleusDatabaseDiagnostics.RemoveAllModems(out numberOfModems, out modemsRemoved);
 				if (numberOfModems > 0)
 				{
 					MessageBox.Show(string.Format("Successfully removed {0} out of {1} modems.\nPlease restart Privifen Nucleus Server.", modemsRemoved, numberOfModems));

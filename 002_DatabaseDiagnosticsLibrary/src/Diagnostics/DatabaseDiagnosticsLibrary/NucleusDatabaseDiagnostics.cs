@@ -34,7 +34,8 @@ namespace NucleusDatabaseDiagnosticsLibrary
         Offline,
         RetrievingStatus,
         PotentialCorruption,
-        NoConnection
+        NoConnection,
+        Timeout
     }
 
     public enum DatabaseMode
@@ -128,6 +129,10 @@ namespace NucleusDatabaseDiagnosticsLibrary
                 {
                     databaseStates.NucleusDatabaseState = DatabaseState.NoConnection;
                 }
+                else if (ex.Message.Contains("Timeout expired"))
+                {
+                    databaseStates.NucleusDatabaseState = DatabaseState.Timeout;
+                }
                 else
                 {
                     throw new Exception("An error occurred while retrieving database status for Nucleus Database\n" + ex.Message);
@@ -168,6 +173,10 @@ namespace NucleusDatabaseDiagnosticsLibrary
                 else if (ex.Message.Contains("Could not open a connection to SQL Server"))
                 {
                     databaseStates.NucleusLogState = DatabaseState.NoConnection;
+                }
+                else if (ex.Message.Contains("Timeout expired"))
+                {
+                    databaseStates.NucleusLogState = DatabaseState.Timeout;
                 }
                 else
                 {
