@@ -46,6 +46,7 @@ namespace NucleusSqlServerStandIn
         public readonly List<Database> Databases = new List<Database>();
         public readonly List<Session> Sessions = new List<Session>();
         public int ClrEnabled;
+        public int? ClrEnabledPending;
 
         public Catalog(string folder)
         {

@@ -176,9 +176,6 @@ namespace NucleusSqlServerStandIn
                 case 0x03:
                     Rpc(message);
                     break;
-                case 0x06:
-                    Done(0xFD, 0x20, 0);
-                    break;
                 default:
                     throw new IOException("Unsupported TDS message type " + type);
             }
@@ -273,42 +270,21 @@ namespace NucleusSqlServerStandIn
         }
 
         /// <summary>
-        /// Reads an RPC parameter's TYPE_INFO and value: character types and fixed-length numbers
+        /// Reads an RPC parameter's TYPE_INFO and value: nvarchar or int
         /// </summary>
         private static object ReadValue(BinaryReader reader)
         {
             byte type = reader.ReadByte();
-            if (type == 0xE7 || type == 0xA7 || type == 0xEF || type == 0xAF)
+            if (type == 0xE7)
             {
-                ushort maxLength = reader.ReadUInt16();
-                reader.ReadBytes(5);
-                Encoding encoding = type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.Default;
-                if (maxLength == 0xFFFF)
-                {
-                    if (reader.ReadUInt64() == ulong.MaxValue)
-                    {
-                        return null;
-                    }
-                    MemoryStream value = new MemoryStream();
-                    for (int chunk; (chunk = reader.ReadInt32()) != 0; )
-                    {
-                        value.Write(reader.ReadBytes(chunk), 0, chunk);
-                    }
-                    return encoding.GetString(value.ToArray());
-                }
+                reader.ReadBytes(2 + 5);
                 ushort length = reader.ReadUInt16();
-                return length == 0xFFFF ? null : encoding.GetString(reader.ReadBytes(length));
+                return length == 0xFFFF ? null : Encoding.Unicode.GetString(reader.ReadBytes(length));
             }
-            if (type == 0x26 || type == 0x68)
+            if (type == 0x26)
             {
                 reader.ReadByte();
-                byte[] bytes = reader.ReadBytes(reader.ReadByte());
-                long number = 0;
-                for (int i = bytes.Length - 1; i >= 0; i--)
-                {
-                    number = number << 8 | bytes[i];
-                }
-                return bytes.Length == 0 ? null : (object)(int)number;
+                return reader.ReadByte() == 0 ? null : (object)reader.ReadInt32();
             }
             throw new IOException("Unsupported RPC parameter type " + type);
         }

@@ -12,7 +12,6 @@ namespace NucleusSqlServerStandIn
     {
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         private const string Name = @"(\[[^\]]+\]|\w+)";
-        private int? clrEnabledPending;
 
         /// <summary>
         /// Runs one statement; gives the number of rows it returned or changed, -1 where it does not count them
@@ -78,7 +77,7 @@ namespace NucleusSqlServerStandIn
             }
             if (Regex.IsMatch(statement, @"^RECONFIGURE$", Options))
             {
-                this.catalog.ClrEnabled = this.clrEnabledPending ?? this.catalog.ClrEnabled;
+                this.catalog.ClrEnabled = this.catalog.ClrEnabledPending ?? this.catalog.ClrEnabled;
                 this.catalog.Save();
                 return -1;
             }
@@ -127,8 +126,8 @@ namespace NucleusSqlServerStandIn
                     {
                         throw new SqlError(15123, "The configuration option '" + arguments[0] + "' does not exist, or it may be an advanced option.");
                     }
-                    this.clrEnabledPending = Convert.ToInt32(arguments[1]);
-                    Message(0xAB, 15457, 0, string.Format("Configuration option 'clr enabled' changed from {0} to {1}. Run the RECONFIGURE statement to install.", this.catalog.ClrEnabled, this.clrEnabledPending));
+                    this.catalog.ClrEnabledPending = Convert.ToInt32(arguments[1]);
+                    Message(0xAB, 15457, 0, string.Format("Configuration option 'clr enabled' changed from {0} to {1}. Run the RECONFIGURE statement to install.", this.catalog.ClrEnabled, this.catalog.ClrEnabledPending));
                     return -1;
                 case "sp_changedbowner":
                     database = CurrentDatabase(15109, "Cannot change the owner of the master, model, tempdb or distribution database.");
