@@ -29,6 +29,7 @@ namespace NucleusSqlServerStandIn
         #region Private Members
         private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
         private static readonly byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        private static readonly byte[] version = { 9, 0, 0x13, 0x88 };
         private static int lastSpid = 50;
         private readonly TcpClient client;
         private readonly NetworkStream stream;
@@ -188,7 +189,8 @@ namespace NucleusSqlServerStandIn
         {
             byte[] options = { 0x00, 0, 16, 0, 6, 0x01, 0, 22, 0, 1, 0x02, 0, 23, 0, 1, 0xFF };
             this.writer.Write(options);
-            this.writer.Write(new byte[] { 9, 0, 0x13, 0x88, 0, 0, 0x02, 0x00 });
+            this.writer.Write(version);
+            this.writer.Write(new byte[] { 0, 0, 0x02, 0x00 });
         }
 
         /// <summary>
@@ -200,14 +202,14 @@ namespace NucleusSqlServerStandIn
             this.login = LoginString(message, 40);
             this.Database = "master";
             this.catalog.Sessions.Add(this);
+            string database = LoginString(message, 68);
             try
             {
-                string database = LoginString(message, 68);
                 Use(database.Length > 0 ? database : "master");
             }
             catch (SqlError)
             {
-                Message(0xAA, 4060, 11, "Cannot open database \"" + LoginString(message, 68) + "\" requested by the login. The login failed.");
+                Message(0xAA, 4060, 11, "Cannot open database \"" + database + "\" requested by the login. The login failed.");
                 Message(0xAA, 18456, 14, "Login failed for user '" + this.login + "'.");
                 Done(0xFD, DoneError, 0);
                 this.catalog.Sessions.Remove(this);
@@ -226,7 +228,7 @@ namespace NucleusSqlServerStandIn
             this.writer.Write((byte)1);
             this.writer.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
             BVarChar(progName);
-            this.writer.Write(new byte[] { 9, 0, 0x13, 0x88 });
+            this.writer.Write(version);
             EnvChange(4, this.packetSize.ToString(), this.packetSize.ToString());
             Done(0xFD, 0, 0);
         }
