@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using NucleusDatabaseDiagnosticsLibrary;
 using NucleusDatabaseDiagnosticsUtility;
@@ -140,13 +141,21 @@ namespace NucleusDatabaseDiagnosticsTests
             using (MainForm form = new MainForm())
             {
                 form.Show();
-                Func<string, string> text = name => form.Controls.Find(name, true)[0].Text;
-                for (DateTime end = DateTime.Now.AddSeconds(30); text("labelNucleusLogStatus") == "Retrieving status..." && DateTime.Now < end; )
+                Func<string, Control> control = name => form.Controls.Find(name, true)[0];
+                Func<string[]> states = () =>
                 {
-                    Application.DoEvents();
-                }
-                Assert.Equal(new[] { "Attached", "Detach", "Not Attached", "Attach" },
-                    new[] { text("labelNucleusDatabaseStatus"), text("buttonNucleusDatabase"), text("labelNucleusLogStatus"), text("buttonNucleusLog") });
+                    for (DateTime end = DateTime.Now.AddSeconds(30); control("labelNucleusLogStatus").Text == "Retrieving status..." && DateTime.Now < end; )
+                    {
+                        Application.DoEvents();
+                    }
+                    return new[] { "labelNucleusDatabaseStatus", "buttonNucleusDatabase", "labelNucleusLogStatus", "buttonNucleusLog" }.Select(name => control(name).Text).ToArray();
+                };
+                Assert.Equal(new[] { "Attached", "Detach", "Not Attached", "Attach" }, states());
+
+                // A click on Refresh while the refresh after Attach runs finds the controls still disabled
+                ((Button)control("buttonNucleusLog")).PerformClick();
+                ((Button)control("buttonRefreshDatabases")).PerformClick();
+                Assert.Equal(new[] { "Attached", "Detach", "Attached", "Detach" }, states());
             }
         }
     }

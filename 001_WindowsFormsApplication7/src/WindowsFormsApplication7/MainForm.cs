@@ -112,8 +112,8 @@ namespace NucleusDatabaseDiagnosticsUtility
 			}
 			if (result != null)
 			{
-				if (result.NucleusDatabaseState == DatabaseState.Timeout
-					|| (result.NucleusLogState == DatabaseState.Timeout && this.numberOfRefreshes == 0))
+				if ((result.NucleusDatabaseState == DatabaseState.Timeout
+					|| result.NucleusLogState == DatabaseState.Timeout) && this.numberOfRefreshes == 0)
 				{
 					numberOfRefreshes++;
 					this.worker.RunWorkerAsync();
@@ -262,7 +262,7 @@ namespace NucleusDatabaseDiagnosticsUtility
 			}
 
 			this.RefreshDatabases();
-			this.EnableDatabaseManagementControls(true);
+			this.EnableDatabaseManagementControls(!this.worker.IsBusy);
 		}
 
 		private void buttonRefreshDatabases_Click(object sender, EventArgs e)
