@@ -38,8 +38,8 @@ namespace NucleusDatabaseDiagnosticsUtility
             this.buttonNucleusLog = new System.Windows.Forms.Button();
             this.labelNucleusLogStatus = new System.Windows.Forms.Label();
             this.labelNucleusDatabaseStatus = new System.Windows.Forms.Label();
-            this.label2 = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
+            this.labelNucleusLog = new System.Windows.Forms.Label();
+            this.labelNucleusDatabase = new System.Windows.Forms.Label();
             this.infoProvider = new System.Windows.Forms.ErrorProvider(this.components);
             this.groupDatabaseManagement.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.infoProvider)).BeginInit();
@@ -54,8 +54,8 @@ namespace NucleusDatabaseDiagnosticsUtility
             this.groupDatabaseManagement.Controls.Add(this.buttonNucleusLog);
             this.groupDatabaseManagement.Controls.Add(this.labelNucleusLogStatus);
             this.groupDatabaseManagement.Controls.Add(this.labelNucleusDatabaseStatus);
-            this.groupDatabaseManagement.Controls.Add(this.label2);
-            this.groupDatabaseManagement.Controls.Add(this.label1);
+            this.groupDatabaseManagement.Controls.Add(this.labelNucleusLog);
+            this.groupDatabaseManagement.Controls.Add(this.labelNucleusDatabase);
             this.groupDatabaseManagement.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.groupDatabaseManagement.Location = new System.Drawing.Point(12, 12);
             this.groupDatabaseManagement.Name = "groupDatabaseManagement";
@@ -131,23 +131,23 @@ namespace NucleusDatabaseDiagnosticsUtility
             this.labelNucleusDatabaseStatus.TabIndex = 3;
             this.labelNucleusDatabaseStatus.Text = "Not Attached";
             // 
-            // label2
+            // labelNucleusLog
             // 
-            this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point(11, 76);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(101, 20);
-            this.label2.TabIndex = 4;
-            this.label2.Text = "Nucleus Log:";
+            this.labelNucleusLog.AutoSize = true;
+            this.labelNucleusLog.Location = new System.Drawing.Point(11, 76);
+            this.labelNucleusLog.Name = "labelNucleusLog";
+            this.labelNucleusLog.Size = new System.Drawing.Size(101, 20);
+            this.labelNucleusLog.TabIndex = 4;
+            this.labelNucleusLog.Text = "Nucleus Log:";
             // 
-            // label1
+            // labelNucleusDatabase
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(11, 27);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(144, 20);
-            this.label1.TabIndex = 3;
-            this.label1.Text = "Nucleus Database:";
+            this.labelNucleusDatabase.AutoSize = true;
+            this.labelNucleusDatabase.Location = new System.Drawing.Point(11, 27);
+            this.labelNucleusDatabase.Name = "labelNucleusDatabase";
+            this.labelNucleusDatabase.Size = new System.Drawing.Size(144, 20);
+            this.labelNucleusDatabase.TabIndex = 3;
+            this.labelNucleusDatabase.Text = "Nucleus Database:";
             // 
             // infoProvider
             // 
@@ -164,7 +164,7 @@ namespace NucleusDatabaseDiagnosticsUtility
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "MainForm";
             this.Text = "Nucleus Database Diagnostics";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.MainForm_Load);
             this.groupDatabaseManagement.ResumeLayout(false);
             this.groupDatabaseManagement.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)(this.infoProvider)).EndInit();
@@ -178,8 +178,8 @@ namespace NucleusDatabaseDiagnosticsUtility
 		private System.Windows.Forms.GroupBox groupDatabaseManagement;
 		private System.Windows.Forms.Label labelNucleusLogStatus;
 		private System.Windows.Forms.Label labelNucleusDatabaseStatus;
-		private System.Windows.Forms.Label label2;
-		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.Label labelNucleusLog;
+		private System.Windows.Forms.Label labelNucleusDatabase;
 		private System.Windows.Forms.Button buttonNucleusDatabase;
 		private System.Windows.Forms.Button buttonNucleusLog;
 		private System.Windows.Forms.ErrorProvider infoProvider;

@@ -76,7 +76,7 @@ namespace NucleusDatabaseDiagnosticsUtility
 			}
 		}
 
-		private void Form1_Load(object sender, EventArgs e)
+		private void MainForm_Load(object sender, EventArgs e)
 		{
 			// background worker to retrieve status of database/log attach
 			this.worker = new System.ComponentModel.BackgroundWorker();
