@@ -67,7 +67,7 @@ namespace NucleusDatabaseDiagnosticsLibrary
                 string modeValue = string.Empty;
                 if (reader.Read())
                 {
-                    string statusValue = (reader["status"].ToString()).ToUpper();
+                    string statusValue = reader["status"].ToString().ToUpper();
                     string[] splitStatusValue = statusValue.Split(',');
                     foreach (string str in splitStatusValue)
                     {
@@ -236,22 +236,22 @@ namespace NucleusDatabaseDiagnosticsLibrary
             {
                 conn.Open();
 
-                SqlCommand c = new SqlCommand("ALTER DATABASE [Nucleus Database] SET TRUSTWORTHY ON", conn);
-                c.ExecuteNonQuery();
+                SqlCommand command = new SqlCommand("ALTER DATABASE [Nucleus Database] SET TRUSTWORTHY ON", conn);
+                command.ExecuteNonQuery();
 
-                c = new SqlCommand("sp_configure 'clr enabled', 1", conn);
-                c.ExecuteNonQuery();
+                command = new SqlCommand("sp_configure 'clr enabled', 1", conn);
+                command.ExecuteNonQuery();
 
-                c = new SqlCommand("reconfigure", conn);
-                c.ExecuteNonQuery();
+                command = new SqlCommand("reconfigure", conn);
+                command.ExecuteNonQuery();
 
-                c = new SqlCommand("USE [Nucleus Database]", conn);
-                c.ExecuteNonQuery();
+                command = new SqlCommand("USE [Nucleus Database]", conn);
+                command.ExecuteNonQuery();
 
-                c = new SqlCommand("sp_changedbowner", conn);
-                c.CommandType = CommandType.StoredProcedure;
-                c.Parameters.Add(new SqlParameter("@loginame", "sa"));
-                c.ExecuteNonQuery();
+                command = new SqlCommand("sp_changedbowner", conn);
+                command.CommandType = CommandType.StoredProcedure;
+                command.Parameters.Add(new SqlParameter("@loginame", "sa"));
+                command.ExecuteNonQuery();
             }
         }
 

@@ -141,8 +141,7 @@ namespace NucleusDatabaseDiagnosticsUtility
 		}
 		private void worker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
 		{
-			DatabaseStates result = NucleusDatabaseDiagnostics.GetDatabaseStates();
-			e.Result = result;
+			e.Result = NucleusDatabaseDiagnostics.GetDatabaseStates();
 		}
 		private void SetDatabaseActionButton(DatabaseState state, Button button)
 		{
